@@ -18,6 +18,8 @@ public class AssemblyMetaDataCache
 
   private Dictionary<string, string> namespaces;
 
+  private Assembly assembly;
+
   private void _AddNamespace(string fullNamespace)
   {
     string[] namespaceComponents = fullNamespace.Split('.');
@@ -117,7 +119,7 @@ public class AssemblyMetaDataCache
     {
       if (0 == atomToSearch.IndexOf('.'))
         atomToSearch = atomToSearch.Substring(1);
-      _FindAll(Type.GetType(tmp), atomToSearch, false, MemberTypes.All, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy, result);
+      _FindAll(this.assembly.GetType(tmp), atomToSearch, false, MemberTypes.All, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy, result);
     }
   }
 
@@ -232,7 +234,7 @@ public class AssemblyMetaDataCache
           if (MatchTypes.NoMatch == newCtxt.match)
           {
             prevCtxt = contexts[atom_index - 1];
-            if (null != prevCtxt.Member)
+            if (null != AssemblyMetaDataCache._TypeFromSearchPatternContext(prevCtxt))
               AssemblyMetaDataCache._TypeMembers(AssemblyMetaDataCache._TypeFromSearchPatternContext(prevCtxt), ref newCtxt);
           }
         }
@@ -291,17 +293,17 @@ public class AssemblyMetaDataCache
         {
           newCtxt.match = MatchTypes.Type;
           // this exported type maybe in a different assembly distinct from where this cache is created
-          newCtxt.Member = Type.GetType(newCtxt.fullName);
+          newCtxt.Member = this.assembly.GetType(newCtxt.fullName);
         }
         if (MatchTypes.NoMatch == newCtxt.match && atom_index > 0 && null != contexts[atom_index - 1])
         {
           SearchPatternContext prevCtxt = contexts[atom_index - 1];
           if (MatchTypes.Type == prevCtxt.match)
-            AssemblyMetaDataCache._TypeMembers(Type.GetType(prevCtxt.fullName), ref newCtxt);
+            AssemblyMetaDataCache._TypeMembers(this.assembly.GetType(prevCtxt.fullName), ref newCtxt);
           if (MatchTypes.NoMatch == newCtxt.match)
           {
             prevCtxt = contexts[atom_index - 1];
-            if (null != prevCtxt.Member)
+            if (null != AssemblyMetaDataCache._TypeFromSearchPatternContext(prevCtxt))
               AssemblyMetaDataCache._TypeMembers(AssemblyMetaDataCache._TypeFromSearchPatternContext(prevCtxt), ref newCtxt);
           }
         }
@@ -386,6 +388,7 @@ public class AssemblyMetaDataCache
   {
     this.exportedTypes = new Dictionary<string, string>();
     this.namespaces = new Dictionary<string, string>();
+    this.assembly = assembly;
     _InitialiseCacheData(assembly);
   }
 

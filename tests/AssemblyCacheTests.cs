@@ -8,6 +8,8 @@ public class AssemblyCacheTests
 {
   private static AssemblyCache LoadedAssemblies()
   {
+    // a program that uses Regex has its assembly loaded
+    Regex.IsMatch("", "");
     return new AssemblyCache(AppDomain.CurrentDomain.GetAssemblies());
   }
 
@@ -73,6 +75,18 @@ public class AssemblyCacheTests
   }
 
   [Fact]
+  public void SearchPartialMatchResolvesTypesOutsideCoreLib()
+  {
+    Assert.Equal(new string[] { "IsMatch" }, Partial(LoadedAssemblies(), "System.Text.RegularExpressions.Regex.Is"));
+  }
+
+  [Fact]
+  public void SearchPartialMatchAfterMisspeltMemberGivesNothing()
+  {
+    Assert.Empty(Partial(LoadedAssemblies(), "System.String.Lenght.Foo"));
+  }
+
+  [Fact]
   public void GetMembers()
   {
     Assert.Equal(new string[] { "Length" }, Members(typeof(string), BindingFlags.Instance, "Len"));
@@ -80,6 +94,12 @@ public class AssemblyCacheTests
     List<string> result = new List<string>();
     LoadedAssemblies().GetMembers(typeof(string), MemberTypes.Method, BindingFlags.Public | BindingFlags.Static, "Co", result);
     Assert.Equal(new string[] { "Compare", "CompareOrdinal", "Concat", "Copy" }, result);
+  }
+
+  [Fact]
+  public void GetMembersAfterMisspeltMemberGivesNothing()
+  {
+    Assert.Empty(Members(typeof(string), BindingFlags.Instance, "Lenght.Foo"));
   }
 
   [Fact]
