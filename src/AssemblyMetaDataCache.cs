@@ -52,6 +52,11 @@ public class AssemblyMetaDataCache
 
   private void _SearchExactMatch(string searchPattern, List<string> result)
   {
+    string atom = searchPattern.Substring(searchPattern.LastIndexOf('.') + 1);
+    List<string> names = new List<string>();
+    this._SearchPartialMatch(searchPattern.Remove(searchPattern.Length - atom.Length), names);
+    if (names.Contains(atom) && !result.Contains(atom))
+      result.Add(atom);
   }
 
   [return: MarshalAs(UnmanagedType.U1)]

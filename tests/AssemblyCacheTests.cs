@@ -20,6 +20,13 @@ public class AssemblyCacheTests
     return result;
   }
 
+  private static List<string> Exact(AssemblyCache cache, string pattern)
+  {
+    List<string> result = new List<string>();
+    cache.SearchExactMatch(pattern, result);
+    return result;
+  }
+
   private static List<string> Members(Type type, BindingFlags bFlags, string pattern)
   {
     List<string> result = new List<string>();
@@ -84,6 +91,20 @@ public class AssemblyCacheTests
   public void SearchPartialMatchAfterMisspeltMemberGivesNothing()
   {
     Assert.Empty(Partial(LoadedAssemblies(), "System.String.Lenght.Foo"));
+  }
+
+  [Fact]
+  public void SearchExactMatchGivesTheLastAtomOnceWhenItNamesSomething()
+  {
+    AssemblyCache cache = LoadedAssemblies();
+    Assert.Equal(new string[] { "System" }, Exact(cache, "System"));
+    Assert.Equal(new string[] { "Text" }, Exact(cache, "System.Text"));
+    Assert.Equal(new string[] { "StringBuilder" }, Exact(cache, "System.Text.StringBuilder"));
+    Assert.Equal(new string[] { "Empty" }, Exact(cache, "System.String.Empty"));
+    Assert.Equal(new string[] { "Length" }, Exact(cache, "System.String.Empty.Length"));
+    Assert.Empty(Exact(cache, "System.Te"));
+    Assert.Empty(Exact(cache, "System.String.Empty.Lengt"));
+    Assert.Empty(Exact(cache, ""));
   }
 
   [Fact]
