@@ -108,13 +108,13 @@ public class AssemblyCache
       List<Assembly> dynamicAssemblies = new List<Assembly>();
       foreach (Assembly ass in this.assemblyDict.Keys)
       {
-        if (null == ass.CodeBase)
+        if (ass.IsDynamic)
           dynamicAssemblies.Add(ass);
       }
       foreach (Assembly dynamicAssembly in dynamicAssemblies)
         this.assemblyDict.Remove(dynamicAssembly);
     }
     if (!ReferenceEquals(null, assemblyBuilder))
-      this.assemblyDict.Add(assemblyBuilder, null);
+      this.assemblyDict.Add(assemblyBuilder, this.metaDataCacheInitialised ? Globals.CCCheck(assemblyBuilder) : null);
   }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Reflection.Emit;
 using DyalogNet.DotNetSense;
 
 public class AssemblyMetaDataCache
@@ -37,11 +38,11 @@ public class AssemblyMetaDataCache
 
   private void _InitialiseCacheData(Assembly ass)
   {
-    Type[] types = ass.GetExportedTypes();
+    Type[] types = (ass is AssemblyBuilder) ? ass.GetTypes() : ass.GetExportedTypes();
     for (int t_index = 0; t_index < types.Length; t_index += 1)
     {
       Type type = types[t_index];
-      if (null != type.FullName && null != type.Namespace && !_SuppressName(type.FullName))
+      if (type.IsVisible && null != type.FullName && null != type.Namespace && !_SuppressName(type.FullName))
       {
         if (!this.exportedTypes.ContainsKey(type.FullName))
           this.exportedTypes.Add(type.FullName, type.FullName);

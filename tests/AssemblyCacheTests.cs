@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -121,6 +122,32 @@ public class AssemblyCacheTests
   public void GetMembersAfterMisspeltMemberGivesNothing()
   {
     Assert.Empty(Members(typeof(string), BindingFlags.Instance, "Lenght.Foo"));
+  }
+
+  [Fact]
+  public void FilterDynamicAssembliesDropsOrKeepsThemAndAddsTheBuilder()
+  {
+    AssemblyBuilder builder = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Dyn"), AssemblyBuilderAccess.Run);
+    ModuleBuilder module = builder.DefineDynamicModule("Dyn");
+    TypeBuilder foo = module.DefineType("Dyn.Ns.Foo", TypeAttributes.Public);
+    foo.DefineField("Bar", typeof(int), FieldAttributes.Public | FieldAttributes.Static);
+    foo.CreateType();
+    module.DefineType("Dyn.Ns.Hidden", TypeAttributes.NotPublic).CreateType();
+
+    AssemblyCache dropped = LoadedAssemblies();
+    dropped.FilterDynamicAssemblies(null, 0);
+    Assert.Empty(Partial(dropped, "Dyn.Ns."));
+    AssemblyCache kept = LoadedAssemblies();
+    kept.FilterDynamicAssemblies(null, 1);
+    Assert.Equal(new string[] { "Foo" }, Partial(kept, "Dyn.Ns."));
+    foreach (bool supressMetaDataCaching in new bool[] { true, false })
+    {
+      AssemblyCache cache = new AssemblyCache(AppDomain.CurrentDomain.GetAssemblies(), supressMetaDataCaching);
+      cache.FilterDynamicAssemblies(builder, 0);
+      Assert.Equal(new string[] { "Foo" }, Partial(cache, "Dyn.Ns."));
+      Assert.Equal(new string[] { "Bar" }, Partial(cache, "Dyn.Ns.Foo.B"));
+      Assert.True(cache.ContainsNamespace("Dyn.Ns"));
+    }
   }
 
   [Fact]
