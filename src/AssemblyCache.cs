@@ -114,7 +114,7 @@ public class AssemblyCache
       foreach (Assembly dynamicAssembly in dynamicAssemblies)
         this.assemblyDict.Remove(dynamicAssembly);
     }
-    if (!ReferenceEquals(null, assemblyBuilder))
+    if (!ReferenceEquals(null, assemblyBuilder) && !this.assemblyDict.ContainsKey(assemblyBuilder))
       this.assemblyDict.Add(assemblyBuilder, this.metaDataCacheInitialised ? Globals.CCCheck(assemblyBuilder) : null);
   }
 }

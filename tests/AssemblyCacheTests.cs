@@ -144,6 +144,7 @@ public class AssemblyCacheTests
     {
       AssemblyCache cache = new AssemblyCache(AppDomain.CurrentDomain.GetAssemblies(), supressMetaDataCaching);
       cache.FilterDynamicAssemblies(builder, 0);
+      cache.FilterDynamicAssemblies(builder, 1);
       Assert.Equal(new string[] { "Foo" }, Partial(cache, "Dyn.Ns."));
       Assert.Equal(new string[] { "Bar" }, Partial(cache, "Dyn.Ns.Foo.B"));
       Assert.True(cache.ContainsNamespace("Dyn.Ns"));
