@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Reflection.Emit;
 using DyalogNet.DotNetSense;
 
 public class AssemblyMetaDataCache
@@ -38,11 +37,19 @@ public class AssemblyMetaDataCache
 
   private void _InitialiseCacheData(Assembly ass)
   {
-    Type[] types = (ass is AssemblyBuilder) ? ass.GetTypes() : ass.GetExportedTypes();
+    Type[] types;
+    try
+    {
+      types = ass.IsDynamic ? ass.GetTypes() : ass.GetExportedTypes();
+    }
+    catch (ReflectionTypeLoadException e)
+    {
+      types = e.Types;
+    }
     for (int t_index = 0; t_index < types.Length; t_index += 1)
     {
       Type type = types[t_index];
-      if (type.IsVisible && null != type.FullName && null != type.Namespace && !_SuppressName(type.FullName))
+      if (null != type && type.IsVisible && null != type.FullName && null != type.Namespace && !_SuppressName(type.FullName))
       {
         if (!this.exportedTypes.ContainsKey(type.FullName))
           this.exportedTypes.Add(type.FullName, type.FullName);

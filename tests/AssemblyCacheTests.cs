@@ -133,6 +133,7 @@ public class AssemblyCacheTests
     foo.DefineField("Bar", typeof(int), FieldAttributes.Public | FieldAttributes.Static);
     foo.CreateType();
     module.DefineType("Dyn.Ns.Hidden", TypeAttributes.NotPublic).CreateType();
+    module.DefineType("Dyn.Ns.Pending", TypeAttributes.Public);
 
     AssemblyCache dropped = LoadedAssemblies();
     dropped.FilterDynamicAssemblies(null, 0);
