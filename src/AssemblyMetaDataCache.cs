@@ -234,7 +234,7 @@ public class AssemblyMetaDataCache
     {
       newCtxt = new SearchPatternContext();
       newCtxt.atom = atoms[atom_index];
-      newCtxt.fullName = string.Join(".", atoms, 0, atom_index - 1 + 2);
+      newCtxt.fullName = string.Join(".", atoms, 0, atom_index + 1);
       newCtxt.match = MatchTypes.NoMatch;
       if ("" != newCtxt.atom)
       {
@@ -293,7 +293,7 @@ public class AssemblyMetaDataCache
     {
       newCtxt = new SearchPatternContext();
       newCtxt.atom = atoms[atom_index];
-      newCtxt.fullName = string.Join(".", atoms, 0, atom_index - 1 + 2);
+      newCtxt.fullName = string.Join(".", atoms, 0, atom_index + 1);
       newCtxt.match = MatchTypes.NoMatch;
       if ("" != newCtxt.atom)
       {
