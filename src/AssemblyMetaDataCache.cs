@@ -220,19 +220,12 @@ public class AssemblyMetaDataCache
 
   private static void _FindSmallestRecognisedAtom(Type T, string searchPattern, ref MatchTypes match, MemberTypes mTypes, BindingFlags bFlags, List<string> result)
   {
-    SearchPatternContext[] contexts;
-
-    SearchPatternContext newCtxt = null;
-    int possibleMatch = -1;
-
     string[] atoms = searchPattern.Split('.');
-
-    int atomCount = atoms.Length;
-    contexts = new SearchPatternContext[atomCount];
-    possibleMatch = -1;
+    SearchPatternContext[] contexts = new SearchPatternContext[atoms.Length];
+    int possibleMatch = -1;
     for (int atom_index = 0; atom_index < atoms.Length; atom_index += 1)
     {
-      newCtxt = new SearchPatternContext();
+      SearchPatternContext newCtxt = new SearchPatternContext();
       newCtxt.atom = atoms[atom_index];
       newCtxt.fullName = string.Join(".", atoms, 0, atom_index + 1);
       newCtxt.match = MatchTypes.NoMatch;
@@ -280,25 +273,18 @@ public class AssemblyMetaDataCache
 
   private void _FindSmallestRecognisedAtom(string searchPattern, ref MatchTypes match, MemberTypes mTypes, BindingFlags bFlags, List<string> result)
   {
-    SearchPatternContext[] contexts;
     string[] atoms = searchPattern.Split('.');
-
-    SearchPatternContext newCtxt = null;
+    SearchPatternContext[] contexts = new SearchPatternContext[atoms.Length];
     int possibleMatch = -1;
-
-    int atomCount = atoms.Length;
-    contexts = new SearchPatternContext[atomCount];
-    possibleMatch = -1;
     for (int atom_index = 0; atom_index < atoms.Length; atom_index += 1)
     {
-      newCtxt = new SearchPatternContext();
+      SearchPatternContext newCtxt = new SearchPatternContext();
       newCtxt.atom = atoms[atom_index];
       newCtxt.fullName = string.Join(".", atoms, 0, atom_index + 1);
       newCtxt.match = MatchTypes.NoMatch;
       if ("" != newCtxt.atom)
       {
-        string tmpNmSp = newCtxt.fullName;
-        if (this.namespaces.ContainsKey(tmpNmSp))
+        if (this.namespaces.ContainsKey(newCtxt.fullName))
         {
           newCtxt.match |= MatchTypes.Namespace;
         }
