@@ -90,12 +90,11 @@ public class AssemblyMetaDataCache
 
   private static void _FindAll(Type T, string searchPattern, [MarshalAs(UnmanagedType.U1)] bool exactMatches, MemberTypes mTypes, BindingFlags bFlags, List<string> result)
   {
-    string name;
     MemberInfo[] members = T.FindMembers(mTypes, bFlags, System.Type.FilterName, searchPattern + "*");
     for (int member_index = 0; member_index < members.Length; member_index += 1)
     {
       MemberInfo m = members[member_index];
-      name = m.Name;
+      string name = m.Name;
       if (exactMatches || (searchPattern != name))
       {
         if ((MemberTypes.Method != m.MemberType) || !((MethodBase)m).IsSpecialName)
@@ -335,10 +334,9 @@ public class AssemblyMetaDataCache
 
   private void _SearchPartialMatchDictionaryKeys<T1>(string searchPattern, Dictionary<string, T1> dictToSearch, List<string> result)
   {
-    string tmp;
     foreach (string nsName in dictToSearch.Keys)
     {
-      tmp = nsName;
+      string tmp = nsName;
       if (searchPattern.Length < tmp.Length)
       {
         if (tmp.StartsWith(searchPattern))
