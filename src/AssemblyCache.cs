@@ -24,7 +24,7 @@ public class AssemblyCache
 
   public AssemblyCache(Assembly[] assemblies, [MarshalAs(UnmanagedType.U1)] bool supressMetaDataCaching)
   {
-    this.metaDataCacheInitialised = supressMetaDataCaching ? false : true;
+    this.metaDataCacheInitialised = !supressMetaDataCaching;
     this.assemblyDict = new Dictionary<Assembly, AssemblyMetaDataCache>();
     for (int i = 0; i < assemblies.Length; i += 1)
     {
@@ -65,10 +65,9 @@ public class AssemblyCache
 
   public Type GetType(string typeName)
   {
-    Type type;
     foreach (Assembly assembly in assemblyDict.Keys)
     {
-      type = assembly.GetType(typeName);
+      Type type = assembly.GetType(typeName);
       if (null != type)
         return type;
     }
@@ -93,9 +92,8 @@ public class AssemblyCache
     Type t, MemberTypes mTypes, BindingFlags bFlags, string sPattern,
     List<string> sRetn)
   {
-    AssemblyMetaDataCache ai = null;
     InitMetaDataCache();
-    if (this.assemblyDict.TryGetValue(t.Assembly, out ai))
+    if (this.assemblyDict.ContainsKey(t.Assembly))
     {
       AssemblyMetaDataCache.GetMembers(t, mTypes, bFlags, sPattern, sRetn);
     }
