@@ -137,22 +137,22 @@ public class AssemblyMetaDataCache
 
   private static BindingFlags _BindingFlagsFromSearchPatternContext(SearchPatternContext spc)
   {
-    BindingFlags ff = BindingFlags.Public | BindingFlags.FlattenHierarchy;
+    BindingFlags bindingFlags = BindingFlags.Public | BindingFlags.FlattenHierarchy;
     switch (spc.match)
     {
       case MatchTypes.Field:
       case MatchTypes.Method:
       case MatchTypes.Property:
-        ff = BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy;
+        bindingFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.FlattenHierarchy;
         break;
       case MatchTypes.Type:
       case MatchTypes.NestedType:
-        ff = BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy;
+        bindingFlags = BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy;
         break;
       default:
         break;
     }
-    return ff;
+    return bindingFlags;
   }
 
   private static Type _TypeFromSearchPatternContext(SearchPatternContext spc)
